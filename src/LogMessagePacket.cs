@@ -6,7 +6,7 @@ using System.Text;
 namespace Logger
 {
 	/// <summary>
-	/// A log message stored as a GenericPacket keyed by LogMessageeFieldName values and wrapped in
+	/// A log message stored as a GenericPacket keyed by LogPacketVariable values and wrapped in
 	/// a TpktPacket for transport. Fields never set are absent rather than defaulted.
 	/// </summary>
 	public class LogMessagePacket
@@ -21,56 +21,56 @@ namespace Logger
 		#region Properties
 
 		public MessageContentType ContentType {
-			get { return (MessageContentType)GetByte((short)LogMessageeFieldName.ContentType); }
-			set { SetByte((short)LogMessageeFieldName.ContentType, (byte)value); }
+			get { return (MessageContentType)GetByte((short)LogPacketVariable.ContentType); }
+			set { SetByte((short)LogPacketVariable.ContentType, (byte)value); }
 		}
 
 		public MessageLevel Level
 		{
-			get { return (MessageLevel)GetByte((short)LogMessageeFieldName.MessageLevel); }
-			set { SetByte((short)LogMessageeFieldName.MessageLevel, (byte)value); }
+			get { return (MessageLevel)GetByte((short)LogPacketVariable.Level); }
+			set { SetByte((short)LogPacketVariable.Level, (byte)value); }
 		}
 
 		public int SequenceNumber
 		{
-			get { return GetInt32((short)LogMessageeFieldName.SequenceNumber); }
-			set { SetInt32((short)LogMessageeFieldName.SequenceNumber, value); }
+			get { return GetInt32((short)LogPacketVariable.SequenceNumber); }
+			set { SetInt32((short)LogPacketVariable.SequenceNumber, value); }
 		}
 
 		public int SessionId
 		{
-			get { return GetInt32((short)LogMessageeFieldName.SessionId); }
-			set { SetInt32((short)LogMessageeFieldName.SessionId, value); }
+			get { return GetInt32((short)LogPacketVariable.SessionId); }
+			set { SetInt32((short)LogPacketVariable.SessionId, value); }
 		}
 
 		public string Source
 		{
-			get { return GetString((short)LogMessageeFieldName.Source); }
-			set { SetString((short)LogMessageeFieldName.Source, value); }
+			get { return GetString((short)LogPacketVariable.Source); }
+			set { SetString((short)LogPacketVariable.Source, value); }
 		}
 
 		public string Text
 		{
-			get { return GetString((short)LogMessageeFieldName.Text); }
-			set { SetString((short)LogMessageeFieldName.Text, value); }
+			get { return GetString((short)LogPacketVariable.Text); }
+			set { SetString((short)LogPacketVariable.Text, value); }
 		}
 
 		public long TimeStamp
 		{
-			get { return GetInt64((short)LogMessageeFieldName.TimeStamp); }
-			set { SetInt64((short)LogMessageeFieldName.TimeStamp, value); }
+			get { return GetInt64((short)LogPacketVariable.TimeStamp); }
+			set { SetInt64((short)LogPacketVariable.TimeStamp, value); }
 		}
 
 		public bool Trace
 		{
-			get { return GetByte((short)LogMessageeFieldName.TraceFlag) != 0; }
-			set { SetByte((short)LogMessageeFieldName.TraceFlag, (byte)(value ? 1 : 0)); }
+			get { return GetByte((short)LogPacketVariable.Trace) != 0; }
+			set { SetByte((short)LogPacketVariable.Trace, (byte)(value ? 1 : 0)); }
 		}
 
 		public string UserName
 		{
-			get { return GetString((short)LogMessageeFieldName.UserName); }
-			set { SetString((short)LogMessageeFieldName.UserName, value); }
+			get { return GetString((short)LogPacketVariable.UserName); }
+			set { SetString((short)LogPacketVariable.UserName, value); }
 		}
 
 		#endregion Properties
@@ -239,10 +239,10 @@ namespace Logger
 				gp.Members.TryGetValue(key, out val);
 				bool consumed = true;
 				switch (key) {
-					case (short)LogMessageeFieldName.MessageLevel:
+					case (short)LogPacketVariable.Level:
 						result += Level;
 						break;
-					case (short)LogMessageeFieldName.Text:
+					case (short)LogPacketVariable.Text:
 						result += Text;
 						break;
 					default:
