@@ -227,7 +227,7 @@ namespace Logger
 
 		/// <summary>
 		/// Only Level and Text are printed, in ascending field-id order, each followed by " |". For
-		/// example, "|Error |disk full |" when MessageLevel sorts first.
+		/// example, "|Error |disk full |", as Level sorts before Text.
 		/// </summary>
 		public override string ToString() {
 			short[] keys = new short[gp.Members.Keys.Count];
