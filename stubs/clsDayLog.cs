@@ -46,26 +46,11 @@ namespace DayLog {
 			return prefix + "_" + DateTime.Now.ToString(dateFormat, CultureInfo.InvariantCulture) + extension;
 		}
 
-		public void WriteLine(string text) {
-			Append(text);
-		}
-
-		public void WriteLine(LOG_ENTRYTYPE entryType, string text) {
-			Append(entryType + " " + text);
-		}
-
-		public void Dispose() {
-		}
-
-		#endregion Public methods
-
-		#region Protected methods
-
 		/// <summary>
 		/// Writes one line with its time; once a day it first deletes the files of this name body
 		/// that are more than DaysToKeepFiles days old.
 		/// </summary>
-		protected void Append(string text) {
+		public void WriteLine(string text) {
 			DateTime now = DateTime.Now;
 			if (lastCleanup != now.Date) {
 				DeleteOldFiles(now.Date.AddDays(-DaysToKeepFiles));
@@ -79,6 +64,17 @@ namespace DayLog {
 			}
 			if (TraceOutput) Trace.WriteLine(line);
 		}
+
+		public void WriteLine(LOG_ENTRYTYPE entryType, string text) {
+			WriteLine(entryType + " " + text);
+		}
+
+		public void Dispose() {
+		}
+
+		#endregion Public methods
+
+		#region Protected methods
 
 		protected void DeleteOldFiles(DateTime oldestKept) {
 			string start = NameBody + "_";
