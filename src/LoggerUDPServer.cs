@@ -254,7 +254,8 @@ namespace Logger
 
         /// <summary>
         /// Can be called when nothing was started, since both fields are null-checked. The socket
-        /// is closed before the thread is aborted.
+        /// is closed after the thread is aborted, as in Dispose, so that the
+        /// thread's catch blocks cannot re-create it.
         /// </summary>
         public void Stop()
         {
@@ -262,15 +263,15 @@ namespace Logger
             try
             {
                 this.continueRunning = false;
-                if (null != this.receivingUdpClient)
-                {
-                    this.receivingUdpClient.Close();
-                    this.receivingUdpClient = null;
-                }
                 if (null != this.loggerThread)
                 {
                     this.loggerThread.Abort();
                     this.loggerThread = null;
+                }
+                if (null != this.receivingUdpClient)
+                {
+                    this.receivingUdpClient.Close();
+                    this.receivingUdpClient = null;
                 }
             }
             catch (Exception ex)

@@ -42,6 +42,24 @@ namespace Logger.Tests {
 		}
 
 		[Fact]
+		public void ServerStillReceivesAfterRepeatedRestarts() {
+			int port = FreePort();
+			using (ManualResetEvent arrived = new ManualResetEvent(false))
+			using (LoggerServer server = new LoggerServer(IPAddress.Loopback, port)) {
+				server.LogPacketReceived += (sender, e) => arrived.Set();
+				for (int i = 0; i < 20; i++) {
+					server.Start();
+					Thread.Sleep(50);
+					server.Stop();
+				}
+				server.Start();
+				using (LoggerClient client = new LoggerClient(IPAddress.Loopback, port)) client.LogInformation("Restarts", "still here");
+				Assert.True(arrived.WaitOne(5000), "the packet should arrive after the restarts");
+				server.Stop();
+			}
+		}
+
+		[Fact]
 		public void UndecodableDatagramIsDumpedButRaisesNoEvent() {
 			byte[] garbage = Guid.NewGuid().ToByteArray();
 			garbage[0] = 0xFF;
