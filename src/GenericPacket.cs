@@ -18,9 +18,9 @@ namespace Logger {
     {
 			GenericPacket gp = new GenericPacket();
 			MiniPacket mp = new MiniPacket();
-			// Reads records until the stream ends. A repeated member id makes Dictionary.Add
-			// throw.
-			while (br.PeekChar() != -1) {
+			// Reads records until the stream ends, whatever the reader's encoding. A repeated
+			// member id makes Dictionary.Add throw.
+			while (br.BaseStream.Position < br.BaseStream.Length) {
 				mp.Deserialize(br);
 				gp.Members.Add(mp.MemberId, mp.Data);
 			}

@@ -185,8 +185,6 @@ namespace Logger
 			TpktPacket tpkt = new TpktPacket();
 			tpkt.Deserialize(array);
 			MemoryStream ms = new MemoryStream(tpkt.DataSegment, false);
-			// With ASCII every byte decodes to one character, so PeekChar in
-			// GenericPacket.Deserialize only tests whether a byte remains.
 			BinaryReader br = new BinaryReader(ms, Encoding.ASCII);
 			lmp.gp = GenericPacket.Deserialize(br);
 			br.Close();

@@ -36,6 +36,14 @@ namespace Logger.Tests {
 			Assert.Equal(sent.TimeStamp, read.TimeStamp);
 			Assert.True(read.Trace);
 			Assert.Equal("user1", read.UserName);
+
+			// Member id 0x03E9 is written E9 03, which is no UTF-8 character.
+			GenericPacket gp = new GenericPacket();
+			gp.Members.Add((short)LogPacketVariable.Hwnd, new byte[] { 1, 2 });
+			MemoryStream ms = new MemoryStream();
+			gp.Serialize(new BinaryWriter(ms));
+			ms.Position = 0;
+			Assert.Equal(new byte[] { 1, 2 }, GenericPacket.Deserialize(new BinaryReader(ms)).Members[(short)LogPacketVariable.Hwnd]);
 		}
 
 		[Fact]
