@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 
 namespace Logger {
 	/// <summary>
@@ -36,8 +37,10 @@ namespace Logger {
 				// Members with null data are omitted, so they read back as absent.
 				if (mp.Data != null)
 				{
-					// The cast keeps the low 16 bits. For example, 70000 bytes are recorded, and
-					// written, as 4464.
+					// The 16-bit length field holds at most 65535 bytes.
+					if (mp.Data.Length > UInt16.MaxValue) {
+						throw new SerializationException("GenericPacket member " + key + " is too long (" + mp.Data.Length + " bytes).");
+					}
 					mp.DataLength = (UInt16)mp.Data.Length;
 					mp.MemberId = key;
 					mp.Serialize(bw);

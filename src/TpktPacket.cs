@@ -103,11 +103,14 @@ namespace Logger
             }
             set
             {
+                // The 16-bit length field holds at most 65535, header included.
+                if ((null != value) && (value.Length > UInt16.MaxValue - HeaderLength))
+                {
+                    throw new ArgumentOutOfRangeException("value", "TpktPacket.DataSegment: data segment too long!");
+                }
                 this.dataSegment = value;
                 if (null != value)
                 {
-                    // The cast wraps for large segments. For example, 65532 data bytes give 4 +
-                    // 65532 = 65536, which is stored as 0.
                     this.packetLength = (UInt16)(HeaderLength + value.Length);
                 }
                 else

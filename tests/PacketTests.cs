@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.Serialization;
 using Xunit;
@@ -63,6 +64,12 @@ namespace Logger.Tests {
 			byte[] shortRecord = new byte[tpkt.PacketLength];
 			tpkt.Serialize(shortRecord);
 			Assert.Throws<SerializationException>(() => LogMessagePacket.Deserialize(shortRecord));
+
+			// Lengths that the 16-bit fields can't hold are refused, not wrapped.
+			Assert.Throws<ArgumentOutOfRangeException>(() => new TpktPacket().DataSegment = new byte[65532]);
+			LogMessagePacket longText = ErrorPacket();
+			longText.Text = new string('x', 70000);
+			Assert.Throws<SerializationException>(() => Serialize(longText));
 		}
 
 		[Fact]
