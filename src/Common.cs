@@ -77,6 +77,9 @@ namespace Logger {
 						// a converted value.
 						result = true;
 					}
+					else {
+						subkey.Close();
+					}
 				}
 			}
 			catch (Exception ex) {
@@ -99,9 +102,9 @@ namespace Logger {
 				RegistryKey subkey = rk.OpenSubKey(LoggerRegistryPath);
 				if (subkey != null) {
 					object o = subkey.GetValue(keyName);
+					subkey.Close();
 					if (o != null) {
 						value = (string)o;
-						subkey.Close();
 						result = true;
 					}
 				}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace Logger
 {
@@ -157,7 +158,10 @@ namespace Logger
 		public static LogMessagePacket CreatePacketForSending() {
 			LogMessagePacket lmp = new LogMessagePacket();
 			// The first packet in a process gets 0, the next 1, and so on.
-			lmp.SequenceNumber = nextSequenceNumber ++;
+			// Interlocked keeps threads that log at once from getting the same number.
+#pragma warning disable 420
+			lmp.SequenceNumber = Interlocked.Increment(ref nextSequenceNumber) - 1;
+#pragma warning restore 420
 			lmp.TimeStamp = CurrentUnixMilliseconds();
 			return lmp;
 		}

@@ -179,6 +179,8 @@ namespace Logger
                         Common.LogDebugMessage("Unexpected SocketException (1) in LoggerUdpService.ReceiveThread: " + sex.ToString());
                         Common.LogDebugMessage("Socket error code: " + sex.ErrorCode.ToString());
                         Common.LogDebugMessage("Re-creating socket!");
+                        // The open socket still holds the port, so it is closed first.
+                        this.receivingUdpClient.Close();
                         this.receivingUdpClient = this.InitSocket(this.receivingPort);
                     }
                     catch (ThreadAbortException)
@@ -194,6 +196,7 @@ namespace Logger
                         ++threadFails;
                         Common.LogDebugMessage("Unexpected Exception (1) in LoggerUdpService.ReceiveThread: " + e.ToString());
                         Common.LogDebugMessage("Re-creating socket!");
+                        this.receivingUdpClient.Close();
                         this.receivingUdpClient = this.InitSocket(this.receivingPort);
                     }
                 } // while (this.continueRunning)

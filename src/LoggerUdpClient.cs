@@ -107,6 +107,11 @@ namespace Logger
             catch(Exception ex)
             {
                 Common.LogDebugMessage("Creating a logger UDP client failed. Details: " + ex.ToString());
+                if (null != result)
+                {
+                    result.Close();
+                    result = null;
+                }
             }
             Common.LogDebugMessage("InitUdpClient <-");
             return result;
