@@ -257,8 +257,8 @@ namespace Logger
 
         /// <summary>
         /// Can be called when nothing was started, since both fields are null-checked. The socket
-        /// is closed after the thread is aborted, as in Dispose, so that the
-        /// thread's catch blocks cannot re-create it.
+        /// is closed after the thread is aborted, as in Dispose, so that the thread's catch blocks
+        /// cannot re-create it.
         /// </summary>
         public void Stop()
         {
