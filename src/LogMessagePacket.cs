@@ -237,8 +237,6 @@ namespace Logger
 			Array.Sort(keys);
 			string result = "|";
 			foreach (short key in keys) {
-				byte[] val=null;
-				gp.Members.TryGetValue(key, out val);
 				bool consumed = true;
 				switch (key) {
 					case (short)LogPacketVariable.Level:

@@ -15,7 +15,7 @@ namespace Logger {
 		public void Deserialize(BinaryReader br) {
 			MemberId = br.ReadInt16();
 			DataLength = br.ReadUInt16();
-			Data = br.ReadBytes((int)DataLength);
+			Data = br.ReadBytes(DataLength);
 			// At the end of the stream ReadBytes returns fewer bytes than requested. A short
 			// record is rejected rather than kept truncated.
 			if (Data.Length != DataLength) {
@@ -32,7 +32,7 @@ namespace Logger {
 			else {
 				// Never writes more than Data.Length bytes, so the length field matches the bytes
 				// that follow.
-				dataLength = (UInt16)Math.Min((int)DataLength, Data.Length);
+				dataLength = (UInt16)Math.Min(DataLength, Data.Length);
 				bw.Write(dataLength);
 			}
 			

@@ -168,8 +168,8 @@ namespace Logger
 
 
         /// <summary>
-        /// The length is written as a short, which has the same bits as the UInt16, low byte first.
-        /// This throws if the length claims data but no segment is set.
+        /// The length is written low byte first. This throws if the length claims data but no
+        /// segment is set.
         /// </summary>
         public void Serialize(BinaryWriter bw)
         {
@@ -177,7 +177,7 @@ namespace Logger
             {
                 bw.Write(this.version);
                 bw.Write(this.reserved);
-                bw.Write((short)this.packetLength);
+                bw.Write(this.packetLength);
 
                 int dataLength = this.packetLength - HeaderLength;
                 if ((dataLength > 0) && (null != this.dataSegment))
