@@ -214,14 +214,13 @@ namespace Logger
 
 		#region Timestamp methods
 		public static long CurrentUnixMilliseconds() {
-			// Uses local time, not UTC. 10000 ticks make one millisecond, so 1 second after the
-			// epoch gives 1000.
-			return (DateTime.Now.Ticks - unixZeroDateTime.Ticks) / 10000;
+			// Uses local time, not UTC. 1 second after the epoch gives 1000.
+			return (DateTime.Now.Ticks - unixZeroDateTime.Ticks) / TimeSpan.TicksPerMillisecond;
 		}
 
 		public static DateTime DateTimeFromUnixMilliseconds(long ms) {
 			// Inverse of CurrentUnixMilliseconds; the result is a local-clock DateTime.
-			return new DateTime(ms * 10000 + unixZeroDateTime.Ticks);
+			return new DateTime(ms * TimeSpan.TicksPerMillisecond + unixZeroDateTime.Ticks);
 		}
 		#endregion Timestamp methods
 
