@@ -83,7 +83,7 @@ namespace Logger {
 				}
 			}
 			catch (Exception ex) {
-				System.Diagnostics.Trace.WriteLine("Exception in Logger.Common.GetStringRegistryValue: " + ex);
+				System.Diagnostics.Trace.WriteLine("Exception in Logger.Common.GetIntRegistryValue: " + ex);
 			}
 			rk.Close();
 			retrievedValue = value;

@@ -168,7 +168,7 @@ namespace Logger {
 				// suppression. The counter keeps counting after that.
 				failedWriteLines++;
 				if (failedWriteLines <= maximumFails) {
-					Common.LogDebugMessage("LogFileWriter.WriteMessage failed. Details: " + ex);
+					Common.LogDebugMessage("LogFileWriter.WriteLine failed. Details: " + ex);
 					if (failedWriteLines == maximumFails) {
 						Common.LogDebugMessage("LogFileWriter: FUTURE ERROR MESSAGES WILL BE SUPPRESSED. (1)");
 					}

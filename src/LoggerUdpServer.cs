@@ -167,7 +167,7 @@ namespace Logger
                     catch(ObjectDisposedException ode)
                     {
                         ++threadFails;
-                        Common.LogDebugMessage("Unexpected ObjectDisposedException in LoggerUdpService.ReceiveThread: " + ode.ToString());
+                        Common.LogDebugMessage("Unexpected ObjectDisposedException in LoggerUdpServer.ReceiveThread: " + ode.ToString());
                         Common.LogDebugMessage("Re-creating socket!");
                         // If re-creating the socket throws, the exception leaves this catch and is
                         // handled by the outer catch, which ends the thread.
@@ -176,7 +176,7 @@ namespace Logger
                     catch (SocketException sex)
                     {
                         ++threadFails;
-                        Common.LogDebugMessage("Unexpected SocketException (1) in LoggerUdpService.ReceiveThread: " + sex.ToString());
+                        Common.LogDebugMessage("Unexpected SocketException (1) in LoggerUdpServer.ReceiveThread: " + sex.ToString());
                         Common.LogDebugMessage("Socket error code: " + sex.ErrorCode.ToString());
                         Common.LogDebugMessage("Re-creating socket!");
                         // The open socket still holds the port, so it is closed first.
@@ -194,7 +194,7 @@ namespace Logger
                     catch (Exception e)
                     {
                         ++threadFails;
-                        Common.LogDebugMessage("Unexpected Exception (1) in LoggerUdpService.ReceiveThread: " + e.ToString());
+                        Common.LogDebugMessage("Unexpected Exception (1) in LoggerUdpServer.ReceiveThread: " + e.ToString());
                         Common.LogDebugMessage("Re-creating socket!");
                         this.receivingUdpClient.Close();
                         this.receivingUdpClient = this.InitSocket(this.receivingPort);
@@ -204,7 +204,7 @@ namespace Logger
             catch (SocketException sex1)
             {
                 ++threadFails;
-                Common.LogDebugMessage("Unexpected SocketException (2) in LoggerUdpService.ReceiveThread: " + sex1.ToString());
+                Common.LogDebugMessage("Unexpected SocketException (2) in LoggerUdpServer.ReceiveThread: " + sex1.ToString());
                 Common.LogDebugMessage("Socket error code: " + sex1.ErrorCode.ToString());
             }
             catch (ThreadAbortException)
@@ -213,7 +213,7 @@ namespace Logger
             catch (Exception ex)
             {
                 ++threadFails;
-                Common.LogDebugMessage("Unexpected Exception (2) in LoggerUdpService.ReceiveThread: " + ex.ToString());
+                Common.LogDebugMessage("Unexpected Exception (2) in LoggerUdpServer.ReceiveThread: " + ex.ToString());
             }
             this.continueRunning = false;
             Common.LogDebugMessage("Stopped reading log messages from " + this.senderIpAddress?.ToString() + " and port " + receivingPort.ToString() + ".");
@@ -244,10 +244,10 @@ namespace Logger
                 ++startFails;
                 if (startFails <= maximumFails)
                 {
-                    Common.LogDebugMessage("Unexpected exception in LoggerUdpService.Start: " + ex.ToString());
+                    Common.LogDebugMessage("Unexpected exception in LoggerUdpServer.Start: " + ex.ToString());
                     if(startFails == maximumFails)
                     {
-                        Common.LogDebugMessage("LoggerUdpService.Start: FUTURE ERROR MESSAGES WILL BE SUPPRESSED.");
+                        Common.LogDebugMessage("LoggerUdpServer.Start: FUTURE ERROR MESSAGES WILL BE SUPPRESSED.");
                     }
                 }
             }
@@ -282,10 +282,10 @@ namespace Logger
                 ++stopFails;
                 if (stopFails <= maximumFails)
                 {
-                    Common.LogDebugMessage("Unexpected exception in LoggerUdpService.Stop: " + ex.ToString());
+                    Common.LogDebugMessage("Unexpected exception in LoggerUdpServer.Stop: " + ex.ToString());
                     if (stopFails == maximumFails)
                     {
-                        Common.LogDebugMessage("LoggerUdpService.Stop: FUTURE ERROR MESSAGES WILL BE SUPPRESSED.");
+                        Common.LogDebugMessage("LoggerUdpServer.Stop: FUTURE ERROR MESSAGES WILL BE SUPPRESSED.");
                     }
                 }
             }
